@@ -16,6 +16,7 @@ namespace lanrolio
 		static ulong totale = 0;
 		readonly static TextWriter prnt = Console.Out;
 		readonly static TextWriter err = Console.Error;
+		readonly static string git = Environment.GetEnvironmentVariable("LANROLIO_GITHUB") ?? "https://github.com";
 
 		static string[] exts;
 		static void Loop(string cartella = "")
@@ -108,8 +109,8 @@ namespace lanrolio
 										//Windows
 										if (eq.Contains("/download/") && eq.Contains("windows"))
 										{
-											err.WriteLine("downloading https://github.com" + eq.TrimStart(new char[] { '"' }).TrimEnd(new char[] { '"' }));
-											wc.DownloadFile("https://github.com" + eq.TrimStart(new char[] { '"' }).TrimEnd(new char[] { '"' }), perc + @"\capa.zip");
+											err.WriteLine("downloading " + git + eq.TrimStart(new char[] { '"' }).TrimEnd(new char[] { '"' }));
+											wc.DownloadFile(git + eq.TrimStart(new char[] { '"' }).TrimEnd(new char[] { '"' }), perc + @"\capa.zip");
 											return true;
 										}
 									}
@@ -134,8 +135,8 @@ namespace lanrolio
 										//Windows
 										if (eq.Contains("/download/") && eq.Contains("win32"))
 										{
-											err.WriteLine("downloading https://github.com" + eq.TrimStart(new char[] { '"' }).TrimEnd(new char[] { '"' }));
-											wc.DownloadFile("https://github.com" + eq.TrimStart(new char[] { '"' }).TrimEnd(new char[] { '"' }), perc + @"\yara.zip");
+											err.WriteLine("downloading " + git + eq.TrimStart(new char[] { '"' }).TrimEnd(new char[] { '"' }));
+											wc.DownloadFile(git + eq.TrimStart(new char[] { '"' }).TrimEnd(new char[] { '"' }), perc + @"\yara.zip");
 											return true;
 										}
 									}
@@ -156,7 +157,7 @@ namespace lanrolio
 				//check work folder
 				if (!Directory.Exists(perc)) { Directory.CreateDirectory(perc); }
 				//default config
-				File.WriteAllLines(perc + @"\lanrolio.config", new string[] { "warning=50", "dangerous=100", "extensions=*.exe|*.dll|*.doc|*.docm|*.xlsm|*.xls" });
+				if (!File.Exists(perc + @"\lanrolio.config")) { File.WriteAllLines(perc + @"\lanrolio.config", new string[] { "warning=50", "dangerous=100", "extensions=*.exe|*.dll|*.doc|*.docm|*.xlsm|*.xls" }); }
 				//load settings
 				string[] conf = File.ReadAllLines(perc + @"\lanrolio.config");
 				foreach (string impo in conf)
@@ -183,7 +184,7 @@ namespace lanrolio
 				{
 					try
 					{
-						Scarica("https://github.com/mandiant/capa/releases");
+						Scarica(git + "/mandiant/capa/releases");
 						ZipFile.ExtractToDirectory(perc + @"\capa.zip", perc);
 					}
 					catch (Exception) { }
@@ -192,11 +193,11 @@ namespace lanrolio
 				{
 					try
 					{
-						Scarica("https://github.com/VirusTotal/yara/releases");
+						Scarica(git + "/VirusTotal/yara/releases");
 						ZipFile.ExtractToDirectory(perc + @"\yara.zip", perc);
 						using (WebClient wc = new WebClient())
 						{
-							wc.DownloadFile("https://github.com/Yara-Rules/rules/archive/refs/heads/master.zip", perc + @"\yara-rules.zip");
+							wc.DownloadFile(git + "/Yara-Rules/rules/archive/refs/heads/master.zip", perc + @"\yara-rules.zip");
 							ZipFile.ExtractToDirectory(perc + @"\yara-rules.zip", perc);
 						}
 					}
