@@ -29,15 +29,17 @@ namespace lanrolio
 				foreach (string e in exts)
 				{
 					//search all inside this folder
-					foreach (string sum in Directory.GetFiles(fold, e, SearchOption.AllDirectories))
+					foreach (string sum in Directory.GetFiles(fold, e, SearchOption.TopDirectoryOnly))
 					{
 						Scan(sum);
 					}
 				}
+				//each subfolder on its own, so one that denies access stops only itself
+				foreach (string sub in Directory.GetDirectories(fold)) { Loop(sub); }
 				//end of work
 				fold = string.Empty;
 			}
-			catch (Exception) { }
+			catch (Exception er) { err.WriteLine("[E] " + er.Message); }
 		}
 
 		//single-quoted PowerShell literal
@@ -187,7 +189,7 @@ namespace lanrolio
 						Scarica(git + "/mandiant/capa/releases");
 						ZipFile.ExtractToDirectory(perc + @"\capa.zip", perc);
 					}
-					catch (Exception) { }
+					catch (Exception er) { err.WriteLine("[E] " + er.Message); return; }
 				}
 				if (!File.Exists(perc + @"\yara32.exe"))
 				{
@@ -201,7 +203,7 @@ namespace lanrolio
 							ZipFile.ExtractToDirectory(perc + @"\yara-rules.zip", perc);
 						}
 					}
-					catch (Exception) { }
+					catch (Exception er) { err.WriteLine("[E] " + er.Message); return; }
 				}
 				//check argomenti
 				if (!args.Equals(null))
