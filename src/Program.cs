@@ -29,9 +29,9 @@ namespace lanrolio
 				foreach (string e in exts)
 				{
 					//search all inside this folder
-					foreach (string sum in Directory.GetFiles(fold, e, SearchOption.TopDirectoryOnly))
+					foreach (string file in Directory.GetFiles(fold, e, SearchOption.TopDirectoryOnly))
 					{
-						Scan(sum);
+						Scan(file);
 					}
 				}
 				//each subfolder on its own, so one that denies access stops only itself
@@ -68,10 +68,10 @@ namespace lanrolio
 						if (ulong.TryParse(ps.StandardOutput.ReadToEnd(), out count)) { totale += count; }
 					}
 					count = 0;
-					foreach (string sum in Directory.GetFiles(perc, "*.yar", SearchOption.AllDirectories))
+					foreach (string rule in Directory.GetFiles(perc, "*.yar", SearchOption.AllDirectories))
 					{
 						//n = number of matches
-						ps.StartInfo.Arguments = "& " + Quote(perc + @"\yara32.exe") + " -c " + Quote(sum) + " " + Quote(percorso) + " 2> $null";
+						ps.StartInfo.Arguments = "& " + Quote(perc + @"\yara32.exe") + " -c " + Quote(rule) + " " + Quote(percorso) + " 2> $null";
 						ps.Start();
 						//number of malicious behavior found
 						if (ulong.TryParse(ps.StandardOutput.ReadToEnd(), out count)) { totale += count; }
