@@ -106,7 +106,7 @@ namespace lanrolio
 								if (h.Contains("href"))
 								{
 									//link
-									foreach (string eq in h.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries))
+									foreach (string eq in h.Split(equ, StringSplitOptions.RemoveEmptyEntries))
 									{
 										//Windows
 										if (eq.Contains("/download/") && eq.Contains("windows"))
@@ -132,7 +132,7 @@ namespace lanrolio
 								if (h.Contains("href"))
 								{
 									//link
-									foreach (string eq in h.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries))
+									foreach (string eq in h.Split(equ, StringSplitOptions.RemoveEmptyEntries))
 									{
 										//Windows
 										if (eq.Contains("/download/") && eq.Contains("win32"))
